@@ -38,6 +38,10 @@ namespace WinterSled
     public readonly ConfigEntry<float> FullLoadWeight;
     public readonly ConfigEntry<float> GroundStaminaDrain;
     public readonly ConfigEntry<bool> SureFootedPulling;
+    // Draft Animals: how hard a harnessed sled is held back from running into its animal, and
+    // whether the hitch point follows the ground.
+    public readonly ConfigEntry<float> AnimalHoldBack;
+    public readonly ConfigEntry<bool> LevelAnimalHitch;
     // Wheeled vehicles (the vanilla cart) are slower than the sled in snow and in
     // Deep North powder. Off: vanilla.
     public readonly ConfigEntry<bool> SlowCartsInSnow;
@@ -211,6 +215,21 @@ namespace WinterSled
         "shoes: you run with the sled there as on other ice. More than vanilla allows: " +
         "there the vanilla cart can't be pulled at all. Off: vanilla rules, the sled " +
         "drags you to a crawl there.");
+      // At 0 or less the hold-back is off.
+      AnimalHoldBack =            BindNumber(
+        Hauling,
+        "AnimalHoldBack",
+        3f,
+        "With Draft Animals: the most (m/s per second) a harnessed sled is slowed so it " +
+        "doesn't run into its animal downhill, or eased along when it falls behind on a " +
+        "slope. 0 = off.",
+        0f, 10f);
+      LevelAnimalHitch =          Bind(
+        Hauling,
+        "LevelAnimalHitch",
+        true,
+        "With Draft Animals: the harness point follows the ground under it, so the sled " +
+        "isn't lifted or pressed down on uneven ground.");
 
       MaxSpeed =                  BindNumber(
         Riding,
