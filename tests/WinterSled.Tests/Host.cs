@@ -104,9 +104,10 @@ public abstract class Host : IDisposable
 
     protected static float Speed(GameObject sled) => sled.GetComponent<Rigidbody>().linearVelocity.magnitude;
 
-    /// <summary>Takes the sled's seat: the player stands by it and uses it.</summary>
+    /// <summary>Takes the seat: the player, the local one now, stands by it and uses it.</summary>
     protected static void Sit(Player player, GameObject vehicle)
     {
+        Player.m_localPlayer = player;
         var seat = vehicle.GetComponentInChildren<SledSeat>();
         player.transform.position = seat.m_attachPoint.position + Vector3.right;
         Frames.Step();
