@@ -101,16 +101,14 @@ namespace BepInEx.Logging
 
     public class LogEventArgs : EventArgs
     {
-        public LogEventArgs(object data, LogLevel level, ManualLogSource source)
+        public LogEventArgs(object data, LogLevel level)
         {
             Data = data;
             Level = level;
-            Source = source;
         }
 
         public object Data { get; }
         public LogLevel Level { get; }
-        public ManualLogSource Source { get; }
     }
 
     public class ManualLogSource
@@ -123,7 +121,7 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data)
         {
             Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-            LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
+            LogEvent?.Invoke(this, new LogEventArgs(data, level));
         }
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);

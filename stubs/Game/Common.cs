@@ -87,7 +87,6 @@ public class Localization
 
     public static Localization instance => s_instance ??= new Localization();
 
-    public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) => m_language = language;
 
     /// <summary>Stand-in only: where Jotunn's translations arrive.</summary>

@@ -45,14 +45,10 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
+        /// <summary>Jotunn checks this on connecting; there is no network here.</summary>
         public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion)
         {
-            EnforceModOnClients = enforceMod;
-            EnforceSameVersion = enforceVersion;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 }
 
@@ -101,7 +97,6 @@ namespace Jotunn.Entities
             PiecePrefab = piecePrefab;
             Piece = piecePrefab.GetComponent<Piece>();
             PieceTable = pieceConfig.PieceTable;
-            Category = pieceConfig.Category;
             Config = pieceConfig;
             Piece.m_name = pieceConfig.Name;
             Piece.m_description = pieceConfig.Description;
@@ -111,7 +106,6 @@ namespace Jotunn.Entities
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
         public string PieceTable { get; }
-        public string Category { get; }
         public PieceConfig Config { get; }
     }
 

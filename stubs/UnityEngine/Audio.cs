@@ -25,20 +25,13 @@ namespace UnityEngine
 
         public int samples { get; private set; }
         public int channels { get; private set; }
-        public int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_data = new float[lengthSamples * channels] };
+            new AudioClip { name = name, samples = lengthSamples, channels = channels, m_data = new float[lengthSamples * channels] };
 
         public bool SetData(float[] data, int offsetSamples)
         {
             Array.Copy(data, 0, m_data, offsetSamples * channels, Math.Min(data.Length, m_data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(m_data, offsetSamples * channels, data, 0, Math.Min(data.Length, m_data.Length - offsetSamples * channels));
             return true;
         }
     }

@@ -23,7 +23,6 @@ namespace UnityEngine
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
         public Vector3 centerOfMass { get; set; }
-        public bool isKinematic { get; set; }
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
@@ -58,7 +57,6 @@ namespace UnityEngine
         };
 
         public void WakeUp() => m_sleeping = false;
-        public void Sleep() => m_sleeping = true;
         public bool IsSleeping() => m_sleeping;
 
         /// <summary>Moves every live body by its velocities, with its damping.</summary>
@@ -66,7 +64,7 @@ namespace UnityEngine
         {
             foreach (var body in Alive<Rigidbody>().Where(b => b.gameObject.activeInHierarchy).ToArray())
             {
-                if (body.isKinematic || body.m_sleeping) continue;
+                if (body.m_sleeping) continue;
                 body.position += body.linearVelocity * dt;
                 var w = body.angularVelocity;
                 if (w.sqrMagnitude > 0f)
@@ -215,10 +213,6 @@ namespace UnityEngine
                 ("piece", 10), ("terrain", 11), ("item", 12), ("static_solid", 15), ("Default_small", 16), ("vehicle", 28) })
                 s_names[layer] = name;
         }
-
-        public int value;
-
-        public static implicit operator int(LayerMask mask) => mask.value;
 
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
 

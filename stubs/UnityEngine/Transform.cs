@@ -16,8 +16,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public Vector3 position
         {
