@@ -35,3 +35,33 @@ public class StartTests : Host
         Assert.Equal(2, Harmony.GetPatchInfo(targets[0]).Postfixes.Count(p => p.owner == Plugin.Guid));
     }
 }
+
+[BepInEx.BepInPlugin(DraftAnimalsCompat.Guid, "Draft Animals", "0.1.0")]
+public class OldDraftAnimals : BepInEx.BaseUnityPlugin { }
+
+[BepInEx.BepInPlugin(SeasonalityCompat.Guid, "Seasonality", "0.1.0")]
+public class OldSeasonality : BepInEx.BaseUnityPlugin { }
+
+public class OtherModsTests : Host
+{
+    [Fact]
+    public void OtherMods_Absent_OrWithChangedInternals_AreLeftOff()
+    {
+        Assert.False(SeasonsCompat.Installed || SeasonalityCompat.Installed);
+        Chainloader.Load(typeof(OldDraftAnimals), typeof(OldSeasonality));
+        try
+        {
+            DraftAnimalsCompat.Init();
+            SeasonalityCompat.Init();
+            Assert.Contains("Draft Animals 0.1.0 found, but its internals changed; it can't hitch the sled", Logged(BepInEx.Logging.LogLevel.Info));
+            Assert.Contains("Seasonality 0.1.0 found, but its internals changed; seasonal snow is ignored", Logged(BepInEx.Logging.LogLevel.Info));
+            Assert.False(SeasonalityCompat.Installed);
+            Assert.Null(DraftAnimalsCompat.HitchOf(Place(SledBuilder.PrefabName, UnityEngine.Vector3.zero)));
+        }
+        finally
+        {
+            Chainloader.PluginInfos.Remove(DraftAnimalsCompat.Guid);
+            Chainloader.PluginInfos.Remove(SeasonalityCompat.Guid);
+        }
+    }
+}
