@@ -66,23 +66,19 @@ public class HaulingTests : Host
             return (walk, 100f - player.m_stamina, Effect(player, SledHaulEffect.Hash).GetIconText());
         }
 
-        var frozen = On(Terrain(Heightmap.Biome.Mountain, new Color(1f, 0f, 0f), new Vector3(100f, 0f, 0f)), new Vector3(100f, 0f, 0f));
-        Assert.Equal((3.6f, 10f, "Frozen ground"), (frozen.Walk, frozen.Drain, frozen.Icon), new Tolerance());
+        void Check((float Walk, float Drain, string Icon) seen, float walk, float drain, string icon)
+        {
+            Assert.Equal(walk, seen.Walk, 2);
+            Assert.InRange(seen.Drain, drain - 0.2f, drain + 0.2f);
+            Assert.Equal(icon, seen.Icon);
+        }
+
+        Check(On(Terrain(Heightmap.Biome.Mountain, new Color(1f, 0f, 0f), new Vector3(100f, 0f, 0f)), new Vector3(100f, 0f, 0f)), 3.6f, 10f, "Frozen ground");
         var floor = Ground(new Vector3(200f, 0f, 0f), "piece", "floor");
         floor.AddComponent<WearNTear>().m_materialType = WearNTear.MaterialType.Wood;
-        var wood = On(floor.GetComponent<Collider>(), new Vector3(200f, 0f, 0f));
-        Assert.Equal((3.6f, 10f, "Wood"), (wood.Walk, wood.Drain, wood.Icon), new Tolerance());
-        var snow = On(Terrain(Heightmap.Biome.Mountain, default, new Vector3(300f, 0f, 0f)), new Vector3(300f, 0f, 0f));
-        Assert.Equal((4f, 10f, "Snow"), (snow.Walk, snow.Drain, snow.Icon), new Tolerance());
-        var ground = On(Terrain(Heightmap.Biome.Meadows, default, new Vector3(400f, 0f, 0f)), new Vector3(400f, 0f, 0f));
-        Assert.Equal((3.2f, 15f, "Ground"), (ground.Walk, ground.Drain, ground.Icon), new Tolerance());
-    }
-
-    private class Tolerance : System.Collections.Generic.IEqualityComparer<(float, float, string)>
-    {
-        public bool Equals((float, float, string) a, (float, float, string) b) =>
-            Mathf.Abs(a.Item1 - b.Item1) < 0.01f && Mathf.Abs(a.Item2 - b.Item2) < 0.2f && a.Item3 == b.Item3;
-        public int GetHashCode((float, float, string) v) => 0;
+        Check(On(floor.GetComponent<Collider>(), new Vector3(200f, 0f, 0f)), 3.6f, 10f, "Wood");
+        Check(On(Terrain(Heightmap.Biome.Mountain, default, new Vector3(300f, 0f, 0f)), new Vector3(300f, 0f, 0f)), 4f, 10f, "Snow");
+        Check(On(Terrain(Heightmap.Biome.Meadows, default, new Vector3(400f, 0f, 0f)), new Vector3(400f, 0f, 0f)), 3.2f, 15f, "Ground");
     }
 
     [Fact]
