@@ -43,9 +43,9 @@ public class Character : MonoBehaviour
     {
         float speed = m_run ? m_runSpeed : m_walkSpeed;
         m_seman.ModifySpeed(speed, ref speed, this, m_moveDir);
-        bool slips = !m_iceShoes && m_lastGroundCollider != null && m_lastGroundCollider.sharedMaterial != null
-            && m_lastGroundCollider.sharedMaterial.dynamicFriction <= 0f
-            && (s_slipperyStuffMask & 1 << m_lastGroundCollider.gameObject.layer) != 0;
+        bool slips = !m_iceShoes && m_lastGroundCollider != null && (m_lastGroundCollider.name == "IceSurface"
+            || m_lastGroundCollider.sharedMaterial != null && m_lastGroundCollider.sharedMaterial.dynamicFriction <= 0f
+            && (s_slipperyStuffMask & 1 << m_lastGroundCollider.gameObject.layer) != 0);
         m_currentVel = Vector3.Lerp(m_currentVel, m_moveDir * speed, slips ? 0.1f : 1f);
         if (m_body != null) m_body.linearVelocity = m_currentVel;
         if (!m_run || m_moveDir == Vector3.zero) return;

@@ -88,7 +88,7 @@ public static class VanillaPrefabs
         var wear = cart.AddComponent<WearNTear>();
         var impact = cart.AddComponent<ImpactEffect>();
         impact.m_minVelocity = 4f;
-        cart.AddComponent<Floating>();
+        cart.AddComponent<Floating>().m_surfaceEffects = Make("WaterSurfaceEffects", cart.transform);
         var lods = cart.AddComponent<LODGroup>();
         cart.AddComponent<LineRenderer>().sharedMaterial = new Material("cart_rope");
 
@@ -137,8 +137,9 @@ public static class VanillaPrefabs
 public static class StandInGame
 {
     /// <summary>Loads the given plug-ins (Jotunn always comes along, as installed), wakes the
-    /// menu scene and the item database, raises Jotunn's events in the game's order, then
-    /// enters the world, whose ZNetScene wakes with the mods' prefabs.</summary>
+    /// menu scene (Jotunn's patch raises its vanilla-prefabs event there) and the item database,
+    /// raises Jotunn's other events in the game's order, then enters the world, whose ZNetScene
+    /// wakes with the mods' prefabs.</summary>
     public static void Start(params Type[] plugins)
     {
         Chainloader.Load(new[] { typeof(Jotunn.Main) }.Concat(plugins).ToArray());
@@ -148,7 +149,6 @@ public static class StandInGame
         };
         var menu = new GameObject("_ZNetScene (menu)").AddComponent<ZNetScene>();
         new GameObject("_GameMain").AddComponent<ObjectDB>();
-        PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
         ItemManager.Instance.RegisterWith(ObjectDB.instance);
         PieceManager.Instance.RegisterWith(ObjectDB.instance);
         ItemManager.Instance.RaiseItemsRegistered();

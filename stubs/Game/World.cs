@@ -233,19 +233,18 @@ public class Floating : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
     }
 
-    private void FixedUpdate()
-    {
-        if (m_nview != null && m_nview.IsOwner()) CustomFixedUpdate(Time.fixedDeltaTime);
-    }
+    private void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
 
-    /// <summary>Below the water line the body is lifted and the surface effect shows.</summary>
+    /// <summary>Below the water line every copy floats and shows the surface effect; the
+    /// owner's body is lifted.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
         float depth = WaterLevel - transform.position.y;
         m_beenFloating = depth > 0f;
         SetSurfaceEffect(m_beenFloating);
-        if (m_beenFloating) m_body.AddForce(Vector3.up * (m_force * Mathf.Min(depth, 1f)), ForceMode.VelocityChange);
+        if (m_beenFloating && m_nview != null && m_nview.IsOwner())
+            m_body.AddForce(Vector3.up * (m_force * Mathf.Min(depth, 1f)), ForceMode.VelocityChange);
     }
 
     public void SetSurfaceEffect(bool enabled)

@@ -1,12 +1,15 @@
-// Stand-in for the Jotunn library: its plug-in, the network-compatibility attribute, and the
+// Stand-in for the Jotunn library: its plug-in, whose patch raises the vanilla-prefabs event
+// within ZNetScene.Awake, the network-compatibility attribute, and the
 // managers the plug-in uses (prefabs, pieces, items and status effects, icons, translations),
 // plus ConfigurationManagerAttributes, which Jotunn carries in the global namespace.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
+using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
+using Jotunn.Managers;
 using UnityEngine;
 
 public class ConfigurationManagerAttributes
@@ -24,6 +27,17 @@ namespace Jotunn
         public const string ModGuid = "com.jotunn.jotunn";
         public const string ModName = "Jotunn";
         public const string Version = "2.20.0";
+
+        private void Awake() => new Harmony(ModGuid).CreateClassProcessor(typeof(VanillaPrefabsAvailable)).Patch();
+    }
+
+    /// <summary>The scene's waking makes the vanilla prefabs available; the event comes before
+    /// other mods' patches on it.</summary>
+    [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.Awake))]
+    internal static class VanillaPrefabsAvailable
+    {
+        [HarmonyPriority(Priority.First)]
+        private static void Postfix() => PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
     }
 }
 
@@ -155,7 +169,7 @@ namespace Jotunn.Managers
         }
 
         internal void Add(GameObject prefab) => m_prefabs[prefab.name] = prefab;
-        public void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
+        internal void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
         public void RaisePrefabsRegistered() => OnPrefabsRegistered?.Invoke();
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for the Seasons mod (shudnal.Seasons): a season that can be set, and in its winter the
-// lowland biomes look snowed over. Only the members WinterSled reaches by reflection.
+// Stand-in for the Seasons mod (shudnal.Seasons): a season and switches that can be set, and in
+// its winter the lowland biomes look snowed over. Only the members WinterSled reaches by reflection.
 using BepInEx;
 using UnityEngine;
 
@@ -12,12 +12,15 @@ namespace Seasons
     {
         public static SeasonState seasonState = new SeasonState();
 
-        public static bool UseTextureControllers() => true;
+        /// <summary>Stand-in only: whether the seasonal terrain art is on.</summary>
+        public static bool m_textureControllers = true;
+
+        public static bool UseTextureControllers() => m_textureControllers;
     }
 
     public class SeasonState
     {
-        public static bool IsActive => true;
+        public static bool IsActive { get; set; } = true;
 
         /// <summary>Stand-in only: the season now.</summary>
         public Season m_season = Season.Summer;

@@ -1,6 +1,7 @@
 // Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, Behaviour,
 // MonoBehaviour, ScriptableObject): Unity's null rules for destroyed objects, Instantiate with
-// references re-pointed into the copy, activation, and messages found by name. No engine.
+// references re-pointed into the copy, activation, and messages found by name. Objects live
+// until destroyed. No engine.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,12 +13,12 @@ namespace UnityEngine
     public class Object
     {
         private static int s_nextId;
-        private static readonly List<WeakReference<Object>> s_all = new List<WeakReference<Object>>();
+        private static readonly List<Object> s_all = new List<Object>();
         private int m_id = ++s_nextId;
         private string m_name = "";
         internal bool m_destroyed;
 
-        public Object() => s_all.Add(new WeakReference<Object>(this));
+        public Object() => s_all.Add(this);
 
         public virtual string name { get => m_name; set => m_name = value; }
         public int GetInstanceID() => m_id;
@@ -32,9 +33,9 @@ namespace UnityEngine
 
         internal static IEnumerable<T> Alive<T>() where T : Object
         {
-            s_all.RemoveAll(w => !w.TryGetTarget(out _));
-            foreach (var w in s_all.ToArray())
-                if (w.TryGetTarget(out var o) && o is T t && !o.m_destroyed) yield return t;
+            s_all.RemoveAll(o => o.m_destroyed);
+            foreach (var o in s_all.ToArray())
+                if (o is T t && !o.m_destroyed) yield return t;
         }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
@@ -56,7 +57,7 @@ namespace UnityEngine
             var clone = (Object)original.MemberwiseClone();
             clone.m_id = ++s_nextId;
             clone.name = original.name + "(Clone)";
-            s_all.Add(new WeakReference<Object>(clone));
+            s_all.Add(clone);
             return clone;
         }
 

@@ -14,6 +14,8 @@ public class ModsTests : Host
     public ModsTests() : base(typeof(Seasons.Seasons), typeof(Seasonality.SeasonalityPlugin), typeof(DraftAnimalsPlugin))
     {
         Seasons.Seasons.seasonState.m_season = Seasons.Season.Summer;
+        Seasons.SeasonState.IsActive = true;
+        Seasons.Seasons.m_textureControllers = true;
         Seasonality.Configs.m_season.Value = Seasonality.Season.Summer;
         Frames.Run(2.1f);
     }
@@ -45,6 +47,15 @@ public class ModsTests : Host
         Ride(sled, meadows, 0.1f);
         Assert.Equal(Surface.Snow, sled.GetComponent<SledController>().Surface);
         Assert.Equal("Winter", SeasonsCompat.CurrentSeasonName());
+
+        // Seasons inactive, or its terrain art off: winter lowlands stay Ground.
+        Seasons.SeasonState.IsActive = false;
+        Frames.Run(2.1f);
+        Assert.Equal(Surface.Ground, SurfaceProbe.Classify(meadows, Vector3.zero, Vector3.up));
+        Seasons.SeasonState.IsActive = true;
+        Seasons.Seasons.m_textureControllers = false;
+        Frames.Run(2.1f);
+        Assert.Equal(Surface.Ground, SurfaceProbe.Classify(meadows, Vector3.zero, Vector3.up));
 
         var floor = Ground(new Vector3(100f, 0f, 0f), "piece", "floor");
         floor.AddComponent<ZNetView>().GetZDO().Set("Seasons_SeasonalSnowValue".GetStableHashCode(), 0.5f);
@@ -79,7 +90,10 @@ public class ModsTests : Host
     [Fact]
     public void DraftAnimals_FitTheSledOnce_AndAHitchedSledCountsAsPulled()
     {
+        const string Fitted = "Draft Animals: the sled has a hitch and a driver's bench";
+        Assert.Single(Started.Split('\n'), l => l.TrimEnd().EndsWith(Fitted));
         new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+        Assert.DoesNotContain(Fitted, Logged(LogLevel.Info));
         Assert.Single(SledPrefab.GetComponents<CartHitch>());
         var benches = SledPrefab.GetComponentsInChildren<Transform>(true).Where(t => t.name == "da_seat").ToArray();
         Assert.Single(benches);

@@ -133,6 +133,10 @@ public class HaulingTests : Host
         player.m_lastGroundCollider = ice.GetComponent<Collider>();
         Assert.Equal(3.2f, Walk(player), 3);
         Assert.False(player.m_iceShoes);
+        // A collider named IceSurface loses footing whatever its layer and material.
+        player.m_lastGroundCollider = Ground(new Vector3(0f, 0f, 100f), "vehicle", "IceSurface").GetComponent<Collider>();
+        player.m_currentVel = Vector3.zero;
+        Assert.Equal(3.2f, Walk(player), 3);
 
         player.m_iceShoes = true;
         Walk(player);

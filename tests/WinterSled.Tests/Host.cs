@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -18,11 +19,19 @@ public abstract class Host : IDisposable
     private static readonly List<(LogLevel Level, string Text)> s_log = new();
     private readonly List<GameObject> m_made = new();
 
+    /// <summary>What the start wrote to the console, the plug-ins' log lines among it.</summary>
+    internal static string Started { get; private set; }
+
     protected Host(params Type[] mods)
     {
         if (Plugin.Cfg == null)
         {
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
             StandInGame.Start(new[] { typeof(Plugin) }.Concat(mods).ToArray());
+            Console.SetOut(console);
+            Started = output.ToString();
             Plugin.Log.LogEvent += (_, e) => s_log.Add((e.Level, e.Data.ToString()));
         }
         var config = Chainloader.PluginInfos[Plugin.Guid].Instance.Config;

@@ -54,9 +54,12 @@ public class PatchTests : Host
         sled.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
         Ride(sled, ice, 0.5f);
         Assert.Equal(0f, sled.GetComponent<Rigidbody>().linearVelocity.y);
+        var effect = sled.GetComponent<Floating>().m_surfaceEffects;
+        Assert.False(effect.activeSelf);
 
         Frames.Run(0.3f);
         Assert.True(sled.GetComponent<Rigidbody>().linearVelocity.y > 0f);
+        Assert.True(effect.activeSelf);
     }
 
     [Fact]

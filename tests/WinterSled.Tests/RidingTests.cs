@@ -261,5 +261,11 @@ public class RidingTests : Host
         Frames.Run(0.3f);
         Assert.Equal(Surface.Ice, sled.GetComponent<SledController>().Surface);
         Assert.False(sled.GetComponent<SledController>().Touching);
+
+        // In water, the copy floats too; only the owner lifts the body.
+        Floating.WaterLevel = 1f;
+        Frames.Run(0.3f);
+        Assert.Equal(Surface.Water, sled.GetComponent<SledController>().Surface);
+        Assert.Equal(0f, sled.GetComponent<Rigidbody>().linearVelocity.y);
     }
 }
