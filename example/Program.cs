@@ -27,15 +27,7 @@ var body = sled.GetComponent<Rigidbody>();
 var controller = sled.GetComponent<SledController>();
 var audio = sled.GetComponent<SledAudio>();
 
-var playerObject = new GameObject("Player");
-playerObject.SetActive(false);
-playerObject.transform.position = new Vector3(1.5f, 0f, 0f);
-playerObject.AddComponent<ZNetView>();
-playerObject.AddComponent<Rigidbody>();
-new GameObject("Visual").AddComponent<Animator>().transform.SetParent(playerObject.transform, false);
-playerObject.AddComponent<ZSyncAnimation>();
-var player = playerObject.AddComponent<Player>();
-playerObject.SetActive(true);
+var player = StandInGame.SpawnPlayer(new Vector3(1.5f, 0f, 0f));
 Player.m_localPlayer = player;
 Frames.Step();
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's start-up: ZNetScene with the vanilla prefabs the plug-in names (built
 // once, kept under an inactive holder like assets), and StandInGame, a stand-in-only helper that
-// plays the game's start: plug-ins loaded, scene and item database awake, Jotunn's events raised.
+// plays the game's start (plug-ins loaded, scene and item database awake, Jotunn's events raised)
+// and spawns players.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -155,5 +156,21 @@ public static class StandInGame
         UnityEngine.Object.Destroy(menu.gameObject);
         new GameObject("_ZNetScene").AddComponent<ZNetScene>();
         PrefabManager.Instance.RaisePrefabsRegistered();
+    }
+
+    /// <summary>A player at the position, as the game spawns one: network view, body, animator
+    /// and its sync.</summary>
+    public static Player SpawnPlayer(Vector3 position)
+    {
+        var go = new GameObject("Player");
+        go.SetActive(false);
+        go.transform.position = position;
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        new GameObject("Visual").AddComponent<Animator>().transform.SetParent(go.transform, false);
+        go.AddComponent<ZSyncAnimation>();
+        var player = go.AddComponent<Player>();
+        go.SetActive(true);
+        return player;
     }
 }

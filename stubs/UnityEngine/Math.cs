@@ -145,7 +145,6 @@ namespace UnityEngine
     public struct Bounds
     {
         public Vector3 min, max;
-
     }
 
     public static class Mathf

@@ -66,15 +66,7 @@ public abstract class Host : IDisposable
 
     protected Player NewPlayer(Vector3 position, bool local = true)
     {
-        var go = new GameObject("Player");
-        go.SetActive(false);
-        go.transform.position = position;
-        go.AddComponent<ZNetView>();
-        go.AddComponent<Rigidbody>();
-        new GameObject("Visual").AddComponent<Animator>().transform.SetParent(go.transform, false);
-        go.AddComponent<ZSyncAnimation>();
-        var player = go.AddComponent<Player>();
-        go.SetActive(true);
+        var player = StandInGame.SpawnPlayer(position);
         if (local) Player.m_localPlayer = player;
         return Made(player);
     }
