@@ -1,6 +1,6 @@
 using HarmonyLib;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 // Carts slow down when you are towing them through snow or powder. Every wheeled cart that
 // isn't a sled gets a CartSnowDrag, and the CartSnowEffect status effect carries the speed

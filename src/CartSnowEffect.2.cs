@@ -1,4 +1,4 @@
-namespace WinterSled;
+namespace WinterSled.Older;
 
 // The status effect that slows the player while pulling a cart through snow.
 internal class CartSnowEffect : StatusEffect

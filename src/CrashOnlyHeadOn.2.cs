@@ -1,6 +1,6 @@
 using HarmonyLib;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 // Only a head-on hit crashes the sled: a glancing contact doesn't reach the impact threshold.
 [HarmonyPatch(typeof(ImpactEffect), nameof(ImpactEffect.OnCollisionEnter))]

@@ -1,6 +1,6 @@
 using HarmonyLib;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 // While someone sits on the sled, the load pieces that would poke through the rider are hidden.
 [HarmonyPatch(typeof(Vagon), nameof(Vagon.UpdateLoadVisualization))]

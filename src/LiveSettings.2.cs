@@ -3,7 +3,7 @@ using System.Linq;
 using Jotunn.Managers;
 using UnityEngine;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 // Applies setting changes while the game runs: the recipe goes to the prefab, mass and crash
 // speeds to the prefab and every placed sled.

@@ -1,6 +1,6 @@
 using HarmonyLib;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 // A sled on solid ground doesn't float: its floating update is skipped and the water
 // surface effect is switched off.

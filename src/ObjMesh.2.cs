@@ -5,7 +5,7 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.Rendering;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 // Minimal Wavefront OBJ reader for meshes shipped as embedded resources: positions, UVs,
 // normals and one submesh per material. X is mirrored for Unity's handedness, so faces are

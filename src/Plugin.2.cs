@@ -10,7 +10,7 @@ using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 [BepInPlugin(Guid, Name, Version)]
 [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]

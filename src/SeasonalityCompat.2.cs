@@ -1,6 +1,6 @@
 using System.Reflection;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 // Seasonality: while its configured season is Winter, the biomes that snow over read as
 // Mountain. Soft dependency, read through reflection; disabled if its internals change.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Reflection;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 // Seasons: asks Seasons itself whether its snow overrides make a biome look like another one.
 // Soft dependency, read through reflection; disabled for the rest of the session if Seasons'

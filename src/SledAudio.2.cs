@@ -4,7 +4,7 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.Audio;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 /// <summary>
 /// Synthesizes the sled's sounds at runtime.

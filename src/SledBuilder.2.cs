@@ -5,7 +5,7 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 /// <summary>
 /// Builds the sled by cloning the vanilla Cart and registers it as a hammer piece.

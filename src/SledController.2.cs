@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using BepInEx;
 using UnityEngine;
 
-namespace WinterSled
+namespace WinterSled.Older
 {
     /// <summary>
     /// Drives a sled built on a cart: the owner runs contact friction, drag, stability and rider

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace WinterSled
+namespace WinterSled.Older
 {
     /// <summary>
     /// Haul status effect whose speed and stamina changes read the sled in

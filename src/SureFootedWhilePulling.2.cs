@@ -1,7 +1,7 @@
 using HarmonyLib;
 using UnityEngine;
 
-namespace WinterSled;
+namespace WinterSled.Older;
 
 // While pulling the sled, the local player keeps footing on slippery ground: ice shoes are
 // switched on for this walking update only, and only on ground the player would slip on.
