@@ -237,7 +237,7 @@ namespace WinterSled
             // FixedUpdate.
             if (m_nview == null || m_nview.GetZDO() == null) { enabled = false; return; }
 
-            m_body.centerOfMass = new Vector3(0f, SprayInterval, -0.08f);
+            m_body.centerOfMass = new Vector3(0f, 0.12f, -0.08f);
 
             // Natural slow-down comes from contact friction, split across the runners. This
             // drag is air resistance only, and light: too much of it and the sled crawls on
@@ -641,15 +641,15 @@ namespace WinterSled
         private void ApplyAirDrag()
         {
             Vector3 v = m_body.linearVelocity;
-            float sq = v.magnitude;
+            float speed = v.magnitude;
             // Below 0.5 m/s there is no drag, which also keeps the division below away from tiny
             // speeds.
-            if (sq < 0.5f) return;
-            float drag = Plugin.Cfg.AirDrag.Value * sq * sq;
+            if (speed < 0.5f) return;
+            float drag = Plugin.Cfg.AirDrag.Value * speed * speed;
             float max = Plugin.Cfg.MaxSpeed.Value;
             // Example: 100 kg at 2 m/s over the maximum adds 1200 N.
-            if (sq > max) drag += m_body.mass * (sq - max) * 6f;
-            m_body.AddForce(-v / sq * drag);
+            if (speed > max) drag += m_body.mass * (speed - max) * 6f;
+            m_body.AddForce(-v / speed * drag);
         }
 
         /// <summary>A torque with a spring towards "up along the ground" and damping
@@ -802,8 +802,8 @@ namespace WinterSled
                             : Mathf.Lerp(1.5f, 0.6f, Speed / 12f));
                         GameObject spray = SprayPrefab();
                         if (spray != null)
-                            foreach (Transform down in m_runnerTails)
-                                Instantiate(spray, down.position,
+                            foreach (Transform runnerTail in m_runnerTails)
+                                Instantiate(spray, runnerTail.position,
                                     Quaternion.LookRotation(-transform.forward));
                     }
                 }
@@ -818,8 +818,8 @@ namespace WinterSled
                 m_lastTrailPos = transform.position;
                 GameObject trail = TrailPrefab();
                 if (trail != null)
-                    foreach (Transform down in m_runnerTails)
-                        Instantiate(trail, down.position, transform.rotation);
+                    foreach (Transform runnerTail in m_runnerTails)
+                        Instantiate(trail, runnerTail.position, transform.rotation);
             }
         }
 
