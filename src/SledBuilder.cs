@@ -19,7 +19,7 @@ namespace WinterSled
         public const float BodyDrop = 0.1f;
 
         /// <summary>Deck height (clone-local) with the drop applied: where the seat goes.</summary>
-        public const float DeckTop = 0.48200002f;
+        public const float DeckTop = 0.582f - BodyDrop;
 
         /// <summary>Lateral position of the two runners.</summary>
         private const float RunnerX = 0.7f;
@@ -65,9 +65,9 @@ namespace WinterSled
                 };
 
                 // The regular recipe generally; the seasons-mod recipe when a supported seasons mod is installed.
-                string total = Plugin.Cfg.ActiveRecipe(out bool seasonMod);
-                Plugin.Log.LogInfo($"Sled recipe ({(seasonMod ? "seasons mod found" : "regular")}): {total}");
-                foreach (var req in Plugin.Cfg.ParseRecipe(total))
+                string recipe = Plugin.Cfg.ActiveRecipe(out bool seasonMod);
+                Plugin.Log.LogInfo($"Sled recipe ({(seasonMod ? "seasons mod found" : "regular")}): {recipe}");
+                foreach (var req in Plugin.Cfg.ParseRecipe(recipe))
                     config.AddRequirement(new RequirementConfig(req.Key, req.Value, 0, true));
                 PieceManager.Instance.AddPiece(new CustomPiece(prefab, false, config));
 
@@ -109,7 +109,7 @@ namespace WinterSled
 
             // Every child of the root drops by BodyDrop.
             foreach (Transform child in root)
-                child.localPosition += Vector3.down * SledBuilder.BodyDrop;
+                child.localPosition += Vector3.down * BodyDrop;
 
             // Attach point
             vagon.m_attachPoint.localPosition = new Vector3(0f, 0.8f, vagon.m_attachPoint.localPosition.z + RunnerRadius);
@@ -126,9 +126,9 @@ namespace WinterSled
             prefab.GetComponent<Piece>().m_allowedInDeepSnow = true;
 
             // Drop missing fragment roots.
-            var grip = prefab.GetComponent<WearNTear>();
-            if (grip != null && grip.m_fragmentRoots != null)
-                grip.m_fragmentRoots = grip.m_fragmentRoots.Where(r => r != null).ToArray();
+            var wearNTear = prefab.GetComponent<WearNTear>();
+            if (wearNTear != null && wearNTear.m_fragmentRoots != null)
+                wearNTear.m_fragmentRoots = wearNTear.m_fragmentRoots.Where(r => r != null).ToArray();
 
             // Crash speeds from the config.
             var impact = prefab.GetComponent<ImpactEffect>();
@@ -147,7 +147,7 @@ namespace WinterSled
             // Must follow BuildUndercarriage, which creates the renderer being added.
             AddToLods(prefab, renderer);
             BuildRunnerColliders(root, vagon);
-            BuildSeat(root, vagon, SledBuilder.DeckTop);
+            BuildSeat(root, vagon, DeckTop);
             prefab.AddComponent<SledController>();
             prefab.AddComponent<SledAudio>();
         }
@@ -214,12 +214,12 @@ namespace WinterSled
                 // Curl from (0.06, 1.0) to (0.36, 1.24): 0.384 long plus BodyDrop gives 0.484.
                 // LookRotation aligns local Z with the segment.
                 AddCapsule(go.transform, "runner_" + name + "_curl",
-                    (p0c + p1c) / 2f, Vector3.Distance(p0c, p1c) + SledBuilder.BodyDrop, Quaternion.LookRotation(p1c - p0c));
+                    (p0c + p1c) / 2f, Vector3.Distance(p0c, p1c) + BodyDrop, Quaternion.LookRotation(p1c - p0c));
                 var p0t = new Vector3(side, RunnerRadius, -1.0f);
                 var p1t = new Vector3(side, 0.11f, -1.16f);
                 // Tail from (0.05, -1.0) to (0.11, -1.16): 0.171 long plus BodyDrop gives 0.271.
                 AddCapsule(go.transform, "runner_" + name + "_tail",
-                    (p0t + p1t) / 2f, Vector3.Distance(p0t, p1t) + SledBuilder.BodyDrop, Quaternion.LookRotation(p1t - p0t));
+                    (p0t + p1t) / 2f, Vector3.Distance(p0t, p1t) + BodyDrop, Quaternion.LookRotation(p1t - p0t));
 
                 // Marker at the runner's tail end
                 var tail = new GameObject("runner_tail");
