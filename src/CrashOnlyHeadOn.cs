@@ -21,8 +21,8 @@ internal static class CrashOnlyHeadOn
         // Sliding at (8,0,0) along a wall with normal (0,0,1) gives 0; driving straight into it
         // gives 8. Abs ignores which way the normal faces.
         for (int i = 0; i < info.contactCount; ++i)
-            impact = UnityEngine.Mathf.Max(impact, UnityEngine.Mathf.Abs(
-                UnityEngine.Vector3.Dot(info.relativeVelocity, info.GetContact(i).normal)));
+            impact = Mathf.Max(impact, Mathf.Abs(
+                Vector3.Dot(info.relativeVelocity, info.GetContact(i).normal)));
         // True lets the original run with its own checks; false drops the contact.
         return impact >= __instance.m_minVelocity;
     }

@@ -67,7 +67,7 @@ internal static class LiveSettings
         // Before ObjectDB exists nothing happens; the registration events retry it.
         if (prefab == null || ObjectDB.instance == null) return;
 
-        var recipe = Plugin.Cfg.ActiveRecipe(out var seasonal);
+        var recipe = Plugin.Cfg.ActiveRecipe(out _);
         var requirements = new List<Piece.Requirement>();
         foreach (var entry in Plugin.Cfg.ParseRecipe(recipe))
         {

@@ -18,7 +18,7 @@ namespace WinterSled;
 [BepInDependency(SeasonsCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency(SeasonalityCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency(DraftAnimalsCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
-[NetworkCompatibility(Jotunn.Utils.CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
+[NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
 internal class Plugin : BaseUnityPlugin
 {
     public const string Guid = "ralrara.WinterSled";

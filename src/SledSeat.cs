@@ -134,7 +134,7 @@ internal class SledSeat : MonoBehaviour, Interactable, Hoverable, IDoodadControl
         Player p = Player.m_localPlayer;
         if (p == null) return;
         if (!granted) { p.Message(MessageHud.MessageType.Center, "$msg_inuse"); return; }
-        p.StartDoodadControl((IDoodadController)this);
+        p.StartDoodadControl(this);
         // This assumes a Rigidbody exists in the parents; m_body is not null-checked here.
         p.AttachStart(m_attachPoint, m_body.gameObject, false, false, false, Plugin.Cfg.SeatAnimation.Value, m_detachOffset, null);
         RefreshLoad();

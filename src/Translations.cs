@@ -319,6 +319,6 @@ namespace WinterSled
         /// This is a live view of the dictionary's keys, not a copy, in the dictionary's
         /// enumeration order.
         /// </summary>
-        public static System.Collections.Generic.IEnumerable<string> Languages => Rows.Keys;
+        public static IEnumerable<string> Languages => Rows.Keys;
     }
 }
