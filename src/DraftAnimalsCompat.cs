@@ -81,19 +81,19 @@ internal static class DraftAnimalsCompat
             if (sled.GetComponent(s_hitchType) != null) return; // already fitted
 
             // The cart's seat, copied onto the sled a little lower.
-            var dismount = cart.transform.Find(SeatName);
-            if (dismount != null)
+            var cartSeat = cart.transform.Find(SeatName);
+            if (cartSeat != null)
             {
                 // Parented to the sled prefab, keeping the cart seat's local transform before it
-                // is lowered by 0.1.
-                var seat = UnityEngine.Object.Instantiate(dismount.gameObject, sled.transform, false);
+                // is lowered by BodyDrop, like the rest of the cart's body on the sled.
+                var seat = UnityEngine.Object.Instantiate(cartSeat.gameObject, sled.transform, false);
                 // Keeps the cart seat's name instead of the "(Clone)" suffix Unity adds.
                 seat.name = SeatName;
-                seat.transform.localPosition = dismount.localPosition + Vector3.down * 0.1f;
+                seat.transform.localPosition = cartSeat.localPosition + Vector3.down * SledBuilder.BodyDrop;
             }
 
             sled.AddComponent(s_hitchType);
-            Plugin.Log.LogInfo("Draft Animals: the sled has a hitch" + (dismount != null ? " and a driver's bench" : ""));
+            Plugin.Log.LogInfo("Draft Animals: the sled has a hitch" + (cartSeat != null ? " and a driver's bench" : ""));
         }
         catch (Exception e)
         {
