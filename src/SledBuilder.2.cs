@@ -59,9 +59,9 @@ internal static class SledBuilder
                 CraftingStation = CraftingStations.Workbench,
                 Icon = icon,
             };
-            var recipe3 = Plugin.Cfg.ActiveRecipe(out var seasons);
-            Plugin.Log.LogInfo($"Sled recipe ({(seasons ? "seasons mod found" : "regular")}): {recipe3}");
-            foreach (var requirement in Plugin.Cfg.ParseRecipe(recipe3))
+            var recipe = Plugin.Cfg.ActiveRecipe(out var seasons);
+            Plugin.Log.LogInfo($"Sled recipe ({(seasons ? "seasons mod found" : "regular")}): {recipe}");
+            foreach (var requirement in Plugin.Cfg.ParseRecipe(recipe))
                 pieceConfig.AddRequirement(new RequirementConfig(requirement.Key, requirement.Value, 0, true));
             PieceManager.Instance.AddPiece(new CustomPiece(prefab, false, pieceConfig));
 
